@@ -75,7 +75,7 @@ public class TokenProvider : ITokenProvider
         return null;
     }
 
-    public async Task SetTokenAsync(string token, string user)
+    public async Task SetTokenAsync(string? token, string? user = null)
     {
         // Keeps the existing refresh token, since SetTokensAsync only writes a refresh token when
         // one is given.

@@ -814,8 +814,8 @@ namespace TodoReminderApp.Views
 
         private async Task<ClassicClientContext> BuildClientContextAsync()
         {
-            var configuration = ServiceHelper.GetService<Microsoft.Extensions.Configuration.IConfiguration>();
-            var tokenProvider = ServiceHelper.GetService<TodoReminderApp.Services.ITokenProvider>();
+            var configuration = Helpers.ServiceHelper.GetService<Microsoft.Extensions.Configuration.IConfiguration>();
+            var tokenProvider = Helpers.ServiceHelper.GetService<TodoReminderApp.Services.ITokenProvider>();
             var apiBaseUrl = (configuration["BaseUrlApi"] ?? string.Empty).Trim();
             var authorization = await tokenProvider.GetAuthorizationHeaderValueAsync() ?? string.Empty;
 

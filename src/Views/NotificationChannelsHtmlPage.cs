@@ -632,10 +632,10 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
     {
         _settings ??= new UserSettings();
 
-        var configuration = ServiceHelper.GetService<Microsoft.Extensions.Configuration.IConfiguration>();
-        var tokenProvider = ServiceHelper.GetService<ITokenProvider>();
+        var configuration = Helpers.ServiceHelper.GetService<Microsoft.Extensions.Configuration.IConfiguration>();
+        var tokenProvider = Helpers.ServiceHelper.GetService<ITokenProvider>();
 
-        var apiBaseUrl = (configuration["BaseUrl"] ?? string.Empty).Trim();
+        var apiBaseUrl = (configuration["BaseUrlApi"] ?? string.Empty).Trim();
         var token = await tokenProvider.GetAuthorizationHeaderValueAsync() ?? string.Empty;
         // The page receives the base URL and token. It may call the API itself only when both are
         // present; see CanUseDirectRequests.

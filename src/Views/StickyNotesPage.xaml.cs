@@ -674,9 +674,9 @@ public partial class StickyNotesPage : ContentPage
 
     private async Task<object> BuildClientContextAsync()
     {
-        var config = ServiceHelper.GetService<Microsoft.Extensions.Configuration.IConfiguration>();
-        var tokenProvider = ServiceHelper.GetService<ITokenProvider>();
-        var apiBaseUrl = (config["BaseUrl"] ?? string.Empty).Trim();
+        var config = Helpers.ServiceHelper.GetService<Microsoft.Extensions.Configuration.IConfiguration>();
+        var tokenProvider = Helpers.ServiceHelper.GetService<ITokenProvider>();
+        var apiBaseUrl = (config["BaseUrlApi"] ?? string.Empty).Trim();
         var authorizationHeaderValue = await tokenProvider.GetAuthorizationHeaderValueAsync() ?? string.Empty;
         return new
         {

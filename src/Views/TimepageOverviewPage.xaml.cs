@@ -704,7 +704,7 @@ public partial class TimepageOverviewPage : ContentPage
 
     private async Task OpenAddTodoPageAsync(DateTime initialDate)
     {
-        var page = ServiceHelper.GetService<AddEditTodoPage>();
+        var page = Helpers.ServiceHelper.GetService<AddEditTodoPage>();
         if (page.BindingContext is AddEditTodoViewModel vm)
         {
             vm.RemindTime = initialDate;
@@ -715,7 +715,7 @@ public partial class TimepageOverviewPage : ContentPage
 
     private async Task OpenEditTodoPageAsync(Todo todo)
     {
-        var page = ServiceHelper.GetService<AddEditTodoPage>();
+        var page = Helpers.ServiceHelper.GetService<AddEditTodoPage>();
         if (page.BindingContext is AddEditTodoViewModel vm)
         {
             vm.TodoId = todo.Id;
@@ -855,8 +855,8 @@ public partial class TimepageOverviewPage : ContentPage
 
     private async Task<object> BuildClientContextAsync()
     {
-        var configuration = ServiceHelper.GetService<IConfiguration>();
-        var tokenProvider = ServiceHelper.GetService<ITokenProvider>();
+        var configuration = Helpers.ServiceHelper.GetService<IConfiguration>();
+        var tokenProvider = Helpers.ServiceHelper.GetService<ITokenProvider>();
         var apiBaseUrl = (configuration["BaseUrlApi"] ?? string.Empty).Trim();
         // The bearer token is sent into the web page so the script can call the API directly.
         var bearerToken = await tokenProvider.GetAuthorizationHeaderValueAsync() ?? string.Empty;

@@ -1,0 +1,8 @@
+using TodoReminderApp.Models;
+
+namespace TodoReminderApp.Services;
+
+public interface IDatabaseService
+{
+    Task<IEnumerable<TaskItem>> GetTasksAsync();
+}

@@ -1,0 +1,66 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using StubServer;
+using TodoReminderApp.HeadlessHost;
+using TodoReminderApp.Services;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TodoReminderApp.Tests;
+
+/// <summary>
+/// One stand-in server per test run, the headless platform, and the app's services joined as
+/// the app joins them, pointed at that server.
+/// </summary>
+public static class TestHost
+{
+    private static readonly Lazy<Task<RunningStubServer>> ServerTask = new(StubServerApp.StartAsync);
+    private static int _userCounter;
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void InitPlatform() => HeadlessPlatform.Init();
+
+    public static Task<RunningStubServer> ServerAsync() => ServerTask.Value;
+
+    public static async Task<ServiceProvider> CreateServicesAsync()
+    {
+        var server = await ServerAsync();
+        Preferences.Clear();
+        SecureStorage.RemoveAll();
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["BaseUrlApi"] = server.ApiBaseUrl,
+            ["HubUrl"] = server.HubUrl
+        }).Build());
+        services.AddSingleton<ITokenProvider, TokenProvider>();
+        services.AddSingleton<IApiService, ApiService>();
+        services.AddSingleton<IAuthService, AuthService>();
+        services.AddSingleton<INotificationService, NotificationService>();
+        services.AddSingleton<INotificationChannelClientService, NotificationChannelClientService>();
+        services.AddSingleton<SignalRService>();
+        services.AddSingleton<IReminderService, ReminderService>();
+        return services.BuildServiceProvider();
+    }
+
+    /// <summary>A new user on the server, signed in through AuthService.</summary>
+    public static async Task<ServerUser> SignInNewUserAsync(IServiceProvider services, string password = "secret1")
+    {
+        var server = await ServerAsync();
+        var user = server.Store.AddUser($"user{Interlocked.Increment(ref _userCounter)}", $"user{_userCounter}@example.test", password);
+        var login = await services.GetRequiredService<IAuthService>().LoginAsync(user.UserName, password);
+        Assert.True(login.Success, login.Message);
+        return user;
+    }
+
+    /// <summary>Waits until the condition holds (the UI thread, timers and the hub run on their own).</summary>
+    public static async Task WaitUntilAsync(Func<bool> condition, int seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(50);
+        }
+    }
+}
