@@ -28,6 +28,7 @@ public static class StubServerApp
         var app = builder.Build();
         app.MapAuthEndpoints();
         app.MapTodoEndpoints();
+        app.MapGroupEndpoints();
         app.MapReminderHub();
         return app;
     }
