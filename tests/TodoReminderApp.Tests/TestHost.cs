@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Hosting;
 using StubServer;
 using TodoReminderApp.HeadlessHost;
 using TodoReminderApp.Services;
@@ -51,6 +52,26 @@ public static class TestHost
         var login = await services.GetRequiredService<IAuthService>().LoginAsync(user.UserName, password);
         Assert.True(login.Success, login.Message);
         return user;
+    }
+
+    /// <summary>
+    /// Shows the page in a window of a new app on the headless host, as the platform head does, so
+    /// alerts and navigation complete. With <paramref name="inShell"/> the page is a Shell's content.
+    /// </summary>
+    public static async Task<Page> ShowAsync(Page page, bool inShell = false)
+    {
+        HeadlessDialogs.Clear();
+        Page root = inShell ? new Shell { Items = { new ShellContent { Content = page, Route = "root" } } } : page;
+        var builder = MauiApp.CreateBuilder();
+        builder.UseMauiApp(_ => new TestApplication(root)).UseHeadlessHost();
+        var app = builder.Build();
+        await HeadlessPlatform.Dispatcher!.DispatchAsync(() => HeadlessPlatform.Attach(app));
+        return root;
+    }
+
+    private sealed class TestApplication(Page root) : Application
+    {
+        protected override Window CreateWindow(IActivationState? activationState) => new(root);
     }
 
     /// <summary>Waits until the condition holds (the UI thread, timers and the hub run on their own).</summary>
