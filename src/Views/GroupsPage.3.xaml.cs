@@ -6,10 +6,72 @@ namespace TodoReminderApp.Views;
 
 public partial class GroupsPage : ContentPage
 {
+    private GroupsPage PageRoot;
+    private RefreshView refreshView;
+    private CollectionView groupsCollectionView;
+
     public GroupsPage()
     {
         InitializeComponent();
         BindingContext = new ViewModels.GroupsViewModel();
+        groupsCollectionView.ItemsSource = ViewModel.Groups;
+    }
+
+    private GroupsViewModel ViewModel => (GroupsViewModel)BindingContext;
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await ViewModel.LoadGroupsAsync();
+    }
+
+    /// <summary>
+    /// Pull-to-refresh: loads the list, then stops the spinner, which does not stop by itself.
+    /// </summary>
+    private async void OnRefreshed(object? sender, EventArgs e)
+    {
+        await ViewModel.LoadGroupsAsync();
+        refreshView.IsRefreshing = false;
+    }
+
+    /// <summary>
+    /// The card buttons carry their Group as CommandParameter.
+    /// </summary>
+    private static Group? GroupOf(object? sender) => (sender as Button)?.CommandParameter as Group;
+
+    private async void OnViewMembersClicked(object? sender, EventArgs e)
+    {
+        if (GroupOf(sender) is { } group) await ViewModel.ViewMembersAsync(group);
+    }
+
+    private async void OnManageMembersClicked(object? sender, EventArgs e)
+    {
+        if (GroupOf(sender) is { } group) await ViewModel.ManageMembersAsync(group);
+    }
+
+    private async void OnLeaveGroupClicked(object? sender, EventArgs e)
+    {
+        if (GroupOf(sender) is { } group) await ViewModel.LeaveGroupAsync(group);
+    }
+
+    private async void OnEditGroupClicked(object? sender, EventArgs e)
+    {
+        if (GroupOf(sender) is { } group) await ViewModel.EditGroupAsync(group);
+    }
+
+    private async void OnDeleteGroupClicked(object? sender, EventArgs e)
+    {
+        if (GroupOf(sender) is { } group) await ViewModel.DeleteGroupAsync(group);
+    }
+
+    /// <summary>
+    /// The list's item template: each card is built by the page's card template.
+    /// </summary>
+    private sealed class GroupItemTemplateLoader
+    {
+        public GroupsPage Root { get; set; }
+
+        public object LoadDataTemplate() => Root.CreateGroupItemTemplate().CreateContent();
     }
 
     /// <summary>

@@ -25,9 +25,9 @@ public partial class GroupsPage
         // Styles
         var cardFrameStyle = new Style(typeof(Frame)) { BasedOn = FindStyle("ChromeSectionFrame") };
         cardFrameStyle.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromArgb("#FFFFFF") });
-        cardFrameStyle.Setters.Add(new Setter { Property = Frame.BorderColorProperty, Value = Color.FromArgb("#E2E8F0") });
-        cardFrameStyle.Setters.Add(new Setter { Property = Frame.CornerRadiusProperty, Value = 16f });
-        cardFrameStyle.Setters.Add(new Setter { Property = Frame.HasShadowProperty, Value = false });
+        cardFrameStyle.Setters.Add(new Setter { Property = Microsoft.Maui.Controls.Frame.BorderColorProperty, Value = Color.FromArgb("#E2E8F0") });
+        cardFrameStyle.Setters.Add(new Setter { Property = Microsoft.Maui.Controls.Frame.CornerRadiusProperty, Value = 16f });
+        cardFrameStyle.Setters.Add(new Setter { Property = Microsoft.Maui.Controls.Frame.HasShadowProperty, Value = false });
         Resources.Add("GroupsCardFrame", cardFrameStyle);
 
         var titleLabelStyle = new Style(typeof(Label));
@@ -187,11 +187,6 @@ public partial class GroupsPage
 
         chrome.SetValue(AppChromeLayout.BodyContentProperty, bodyGrid);
         Content = chrome;
-    }
-
-    private static BindingBase Translate(string key)
-    {
-        return ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
     }
 
     /// <summary>

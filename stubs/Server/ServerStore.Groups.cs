@@ -49,6 +49,63 @@ public partial class ServerStore
         }
     }
 
+    /// <summary>The group when the user belongs to it; null for an unknown group or a stranger.</summary>
+    public ServerGroup? GroupOfMember(int groupId, int userId)
+    {
+        lock (_gate)
+        {
+            return _groups.FirstOrDefault(g => g.Id == groupId && g.MemberIds.Contains(userId));
+        }
+    }
+
+    /// <summary>Adds the user to the group (again is harmless); null when there is no such group.</summary>
+    public ServerGroup? JoinGroup(int groupId, int userId)
+    {
+        lock (_gate)
+        {
+            var group = _groups.FirstOrDefault(g => g.Id == groupId);
+            group?.MemberIds.Add(userId);
+            return group;
+        }
+    }
+
+    /// <summary>Takes the user out of the group; false when they were not in it.</summary>
+    public bool RemoveMember(ServerGroup group, int userId)
+    {
+        lock (_gate)
+        {
+            return group.MemberIds.Remove(userId);
+        }
+    }
+
+    public void UpdateGroup(ServerGroup group, string groupName, string? description)
+    {
+        lock (_gate)
+        {
+            group.GroupName = groupName;
+            group.Description = description;
+        }
+    }
+
+    public void DeleteGroup(ServerGroup group)
+    {
+        lock (_gate)
+        {
+            _groups.Remove(group);
+        }
+    }
+
+    /// <summary>The members as the client lists them, the creator first.</summary>
+    public List<object> MembersToClient(ServerGroup group)
+    {
+        lock (_gate)
+        {
+            return group.MemberIds.OrderBy(id => id != group.CreatorId).ThenBy(id => id)
+                .Select(id => (object)new { userId = id, userName = FindUser(id)?.UserName, isCreator = id == group.CreatorId })
+                .ToList();
+        }
+    }
+
     public object GroupToClient(ServerGroup g, int userId) => new
     {
         id = g.Id, groupName = g.GroupName, description = g.Description,
