@@ -32,6 +32,7 @@ public static class TestHost
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["BaseUrlApi"] = server.ApiBaseUrl,
+            ["WeatherApiUrl"] = server.ApiBaseUrl + "weather",
             ["HubUrl"] = server.HubUrl
         }).Build());
         services.AddSingleton<ITokenProvider, TokenProvider>();
@@ -41,6 +42,7 @@ public static class TestHost
         services.AddSingleton<INotificationChannelClientService, NotificationChannelClientService>();
         services.AddSingleton<SignalRService>();
         services.AddSingleton<IReminderService, ReminderService>();
+        services.AddSingleton<WeatherService>();
         return services.BuildServiceProvider();
     }
 
