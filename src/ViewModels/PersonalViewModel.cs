@@ -1799,7 +1799,7 @@ namespace TodoReminderApp.ViewModels
                 provider.DisplayName,
                 _localizer.IsEnglish,
                 (userInput, cancellationToken) => _aiAccessService.SuggestTodoAsync(_aiAccessSettings, provider, userInput, DateTime.Now, cancellationToken),
-                prefilledInput: string.Empty);
+                initialInput: string.Empty);
 
             var navigation = Shell.Current?.Navigation ?? Microsoft.Maui.Controls.Application.Current?.MainPage?.Navigation;
             if (navigation is null)

@@ -29,6 +29,9 @@ public static class StubServerApp
         app.MapAuthEndpoints();
         app.MapTodoEndpoints();
         app.MapGroupEndpoints();
+        app.MapUserEndpoints();
+        app.MapPaymentEndpoints();
+        app.MapRedemptionEndpoints();
         app.MapReminderHub();
         return app;
     }

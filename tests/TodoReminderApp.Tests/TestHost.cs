@@ -32,7 +32,9 @@ public static class TestHost
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["BaseUrlApi"] = server.ApiBaseUrl,
-            ["HubUrl"] = server.HubUrl
+            ["HubUrl"] = server.HubUrl,
+            ["ExternalPayBaseUrl"] = server.BaseUrl + "pay/",
+            ["ExternalPayApiKey"] = "test-merchant"
         }).Build());
         services.AddSingleton<ITokenProvider, TokenProvider>();
         services.AddSingleton<IApiService, ApiService>();
@@ -41,6 +43,10 @@ public static class TestHost
         services.AddSingleton<INotificationChannelClientService, NotificationChannelClientService>();
         services.AddSingleton<SignalRService>();
         services.AddSingleton<IReminderService, ReminderService>();
+        services.AddSingleton<UserService>();
+        services.AddSingleton<ExternalPaymentService>();
+        services.AddSingleton<RedemptionClientService>();
+        services.AddTransient<TodoReminderApp.ViewModels.RedemptionCenterViewModel>();
         return services.BuildServiceProvider();
     }
 

@@ -93,6 +93,7 @@ public static class AuthEndpoints
 
             store.ConsumeRegisterCode(email);
             var user = store.AddUser(string.IsNullOrEmpty(userName) ? PickUserName(store, email) : userName, email, body.Password!, inviter?.Id);
+            if (inviter is not null) store.CreditInviter(inviter.Id);
             return ApiResults.Ok(user.ToClient(), "Registration succeeded");
         });
 
