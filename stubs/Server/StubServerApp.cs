@@ -30,6 +30,9 @@ public static class StubServerApp
         app.MapTodoEndpoints();
         app.MapGroupEndpoints();
         app.MapWeatherEndpoints();
+        app.MapUserEndpoints();
+        app.MapPaymentEndpoints();
+        app.MapRedemptionEndpoints();
         app.MapReminderHub();
         return app;
     }

@@ -33,7 +33,9 @@ public static class TestHost
         {
             ["BaseUrlApi"] = server.ApiBaseUrl,
             ["WeatherApiUrl"] = server.ApiBaseUrl + "weather",
-            ["HubUrl"] = server.HubUrl
+            ["HubUrl"] = server.HubUrl,
+            ["ExternalPayBaseUrl"] = server.BaseUrl + "pay/",
+            ["ExternalPayApiKey"] = "test-merchant"
         }).Build());
         services.AddSingleton<ITokenProvider, TokenProvider>();
         services.AddSingleton<IApiService, ApiService>();
@@ -43,6 +45,10 @@ public static class TestHost
         services.AddSingleton<SignalRService>();
         services.AddSingleton<IReminderService, ReminderService>();
         services.AddSingleton<WeatherService>();
+        services.AddSingleton<UserService>();
+        services.AddSingleton<ExternalPaymentService>();
+        services.AddSingleton<RedemptionClientService>();
+        services.AddTransient<TodoReminderApp.ViewModels.RedemptionCenterViewModel>();
         return services.BuildServiceProvider();
     }
 
