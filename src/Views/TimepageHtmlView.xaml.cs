@@ -922,7 +922,7 @@ public partial class TimepageHtmlView : ContentView
 
                         if (confirmed && _viewModel.DeleteTodoCommand.CanExecute(deleteTodo))
                         {
-                            await _viewModel.ExecuteDeleteTodoAsync(deleteTodo);
+                            await _viewModel.DeleteTodoWithoutConfirmationAsync(deleteTodo);
                         }
                     }
                     break;

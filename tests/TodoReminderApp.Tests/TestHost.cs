@@ -41,6 +41,9 @@ public static class TestHost
         services.AddSingleton<INotificationChannelClientService, NotificationChannelClientService>();
         services.AddSingleton<SignalRService>();
         services.AddSingleton<IReminderService, ReminderService>();
+        services.AddSingleton<UserQuotaClientService>();
+        services.AddSingleton<ViewModels.TodoListViewModel>();
+        services.AddTransient<ViewModels.AddEditTodoViewModel>();
         return services.BuildServiceProvider();
     }
 
