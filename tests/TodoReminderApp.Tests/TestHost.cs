@@ -49,6 +49,9 @@ public static class TestHost
         services.AddSingleton<ExternalPaymentService>();
         services.AddSingleton<RedemptionClientService>();
         services.AddTransient<TodoReminderApp.ViewModels.RedemptionCenterViewModel>();
+        services.AddSingleton<UserQuotaClientService>();
+        services.AddSingleton<ViewModels.TodoListViewModel>();
+        services.AddTransient<ViewModels.AddEditTodoViewModel>();
         return services.BuildServiceProvider();
     }
 
