@@ -131,4 +131,24 @@ public class PomodoroWeatherTests
         Assert.False(vm.HasCurrent);
         Assert.Empty(vm.ForecastItems);
     }
+    [Fact]
+    public async Task Weather_reminder_opens_the_editor_for_the_place_and_saving_creates_a_weather_todo()
+    {
+        using var services = await TestHost.CreateServicesAsync();
+        var store = (await TestHost.ServerAsync()).Store;
+        var user = await TestHost.SignInNewUserAsync(services);
+        Routing.UnRegisterRoute("AddEditTodoPage");
+        Routing.RegisterRoute("AddEditTodoPage", new PageRoute(() => new ContentPage { BindingContext = services.GetRequiredService<AddEditTodoViewModel>() }));
+        var vm = new WeatherForecastViewModel(services.GetRequiredService<WeatherService>()) { City = "New York" };
+        await TestHost.ShowAsync(new ContentPage { BindingContext = vm }, inShell: true);
+
+        await OnUi(() => vm.AddWeatherReminderCommand.Execute(null));
+        await TestHost.WaitUntilAsync(() => Shell.Current.CurrentPage.BindingContext is AddEditTodoViewModel);
+        var editor = (AddEditTodoViewModel)Shell.Current.CurrentPage.BindingContext;
+        Assert.True(editor.IsWeatherReminder);
+        Assert.Equal("New York", editor.WeatherLocation);
+
+        await OnUi(() => editor.SaveCommand.Execute(null));
+        await TestHost.WaitUntilAsync(() => store.GetTodos(user.Id, false).Any(t => t.IsWeatherReminder && t.WeatherLocation == "New York"));
+    }
 }

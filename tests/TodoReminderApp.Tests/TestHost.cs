@@ -96,3 +96,10 @@ public static class TestHost
         }
     }
 }
+
+/// <summary>A Shell route whose page the test builds (the app's pages join in [J]).</summary>
+internal sealed class PageRoute(Func<Page> create) : RouteFactory
+{
+    public override Element GetOrCreate() => create();
+    public override Element GetOrCreate(IServiceProvider services) => create();
+}

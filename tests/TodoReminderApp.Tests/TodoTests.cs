@@ -198,10 +198,4 @@ public class TodoTests
         await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
         vm.ClassicDataChanged -= onLoaded;
     }
-
-    private sealed class PageRoute(Func<Page> create) : RouteFactory
-    {
-        public override Element GetOrCreate() => create();
-        public override Element GetOrCreate(IServiceProvider services) => create();
-    }
 }
