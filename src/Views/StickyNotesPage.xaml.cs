@@ -2,8 +2,10 @@ using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Web;
+#if WINDOWS
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
+#endif
 using TodoReminderApp.Helpers;
 using TodoReminderApp.Models;
 using TodoReminderApp.Services;
@@ -485,6 +487,7 @@ public partial class StickyNotesPage : ContentPage
 
     private void OnPreviewWindowCreated(object? sender, EventArgs e)
     {
+#if WINDOWS
         if (sender is not Microsoft.Maui.Controls.Window mauiWindow
             || mauiWindow.Handler?.PlatformView is not Microsoft.UI.Xaml.Window winUiWindow)
         {
@@ -527,6 +530,7 @@ public partial class StickyNotesPage : ContentPage
         }
 
         winUiWindow.Activate();
+#endif
     }
 
     private void OnPreviewWindowDestroying(object? sender, EventArgs e)

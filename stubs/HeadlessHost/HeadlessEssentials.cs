@@ -1,5 +1,6 @@
 // Stand-in for the platform part that the Android and Windows heads play: the Essentials services
-// (preferences, secure storage, files, device, app, clipboard, launcher, browser) on a data folder.
+// (preferences, secure storage, files, device, app, clipboard, launcher, browser, file picker) on a
+// data folder.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
@@ -212,4 +213,19 @@ internal sealed class HeadlessLauncher : ILauncher, IBrowser
         Console.WriteLine($"[HeadlessHost] opened {uri}");
         return Task.FromResult(true);
     }
+}
+
+/// <summary>The file picker: each pick returns the next file a test queued; an empty queue means the user cancelled.</summary>
+public sealed class HeadlessFilePicker : IFilePicker
+{
+    private static readonly System.Collections.Concurrent.ConcurrentQueue<string> Files = new();
+
+    /// <summary>Queues the full path of the file the next pick returns.</summary>
+    public static void Enqueue(string fullPath) => Files.Enqueue(fullPath);
+
+    public Task<FileResult?> PickAsync(PickOptions? options = null)
+        => Task.FromResult(Files.TryDequeue(out var path) ? new FileResult(path) : null);
+
+    public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null)
+        => await PickAsync(options) is { } file ? [file] : [];
 }

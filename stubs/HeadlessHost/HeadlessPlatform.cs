@@ -56,6 +56,7 @@ public static class HeadlessPlatform
             Hook(typeof(DeviceInfo), "SetCurrent", new HeadlessDeviceInfo());
             Hook(typeof(AppInfo), "SetCurrent", new HeadlessAppInfo());
             Hook(typeof(Clipboard), "SetDefault", new HeadlessClipboard());
+            Hook(typeof(FilePicker), "SetDefault", new HeadlessFilePicker());
             var launcher = new HeadlessLauncher();
             Hook(typeof(Launcher), "SetDefault", launcher);
             Hook(typeof(Browser), "SetDefault", launcher);

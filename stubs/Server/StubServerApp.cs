@@ -29,6 +29,7 @@ public static class StubServerApp
         app.MapAuthEndpoints();
         app.MapTodoEndpoints();
         app.MapGroupEndpoints();
+        app.MapStickyNoteEndpoints();
         app.MapReminderHub();
         return app;
     }

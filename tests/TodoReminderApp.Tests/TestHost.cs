@@ -44,6 +44,9 @@ public static class TestHost
         services.AddSingleton<UserQuotaClientService>();
         services.AddSingleton<ViewModels.TodoListViewModel>();
         services.AddTransient<ViewModels.AddEditTodoViewModel>();
+        services.AddSingleton<StickyNoteService>();
+        services.AddTransient<ViewModels.StickyNotesViewModel>();
+        services.AddTransient<ViewModels.StickyNoteDetailViewModel>();
         return services.BuildServiceProvider();
     }
 
