@@ -33,6 +33,7 @@ public static class StubServerApp
         app.MapUserEndpoints();
         app.MapPaymentEndpoints();
         app.MapRedemptionEndpoints();
+        app.MapStickyNoteEndpoints();
         app.MapReminderHub();
         return app;
     }
