@@ -73,7 +73,7 @@ public sealed class CommunityViewModel : BaseViewModel
             }
 
             NotifyStateChanged();
-        }, clearError: true);
+        });
     }
 
     public async Task<CommunityActionResult> ToggleLikeAsync(int postId)

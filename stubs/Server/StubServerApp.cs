@@ -29,6 +29,7 @@ public static class StubServerApp
         app.MapAuthEndpoints();
         app.MapTodoEndpoints();
         app.MapGroupEndpoints();
+        app.MapCommunityEndpoints();
         app.MapReminderHub();
         return app;
     }

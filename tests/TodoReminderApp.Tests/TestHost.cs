@@ -41,6 +41,8 @@ public static class TestHost
         services.AddSingleton<INotificationChannelClientService, NotificationChannelClientService>();
         services.AddSingleton<SignalRService>();
         services.AddSingleton<IReminderService, ReminderService>();
+        services.AddSingleton<CommunityService>();
+        services.AddSingleton<TodoReminderApp.ViewModels.CommunityViewModel>();
         return services.BuildServiceProvider();
     }
 
