@@ -34,6 +34,7 @@ public static class StubServerApp
         app.MapPaymentEndpoints();
         app.MapRedemptionEndpoints();
         app.MapStickyNoteEndpoints();
+        app.MapCommunityEndpoints();
         app.MapReminderHub();
         return app;
     }

@@ -55,6 +55,8 @@ public static class TestHost
         services.AddSingleton<StickyNoteService>();
         services.AddTransient<ViewModels.StickyNotesViewModel>();
         services.AddTransient<ViewModels.StickyNoteDetailViewModel>();
+        services.AddSingleton<CommunityService>();
+        services.AddSingleton<TodoReminderApp.ViewModels.CommunityViewModel>();
         return services.BuildServiceProvider();
     }
 
