@@ -2,9 +2,14 @@ using TodoReminderApp.Services;
 using Microsoft.Extensions.DependencyInjection;
 using TodoReminderApp.Platforms.Windows;
 using TodoReminderApp.Views; // SplashScreen için gerekli
+using TodoReminderApp.Models;
+
+namespace TodoReminderApp;
 
 public partial class App : Application
 {
+    private readonly IServiceProvider _services;
+
     /// <summary>
     /// Startup runs three independent steps in order: clear overlays, reschedule pending tasks,
     /// initialize notifications; each is wrapped so a failure never blocks showing the splash page.
@@ -12,6 +17,7 @@ public partial class App : Application
     public App(IServiceProvider serviceProvider)
     {
         InitializeComponent();
+        _services = serviceProvider;
         try
         {
             try
@@ -88,8 +94,27 @@ public partial class App : Application
             Microsoft.Maui.Controls.Application.Current?.Dispatcher.Dispatch(() =>
             {
                 // Gerçek ana sayfaya geç
-                MainPage = new TodoReminderApp.Views.LoginPage(serviceProvider.GetRequiredService<IAuthService>());
+                NavigateToLogin();
             });
         });
+    }
+
+    /// <summary>
+    /// After sign-in: the main UI (a new AppShell), then the live (SignalR) and the polled
+    /// reminders, which nothing else starts.
+    /// </summary>
+    public async Task NavigateToMainAsync()
+    {
+        await MainThread.InvokeOnMainThreadAsync(() => MainPage = new AppShell());
+        await _services.GetRequiredService<SignalRService>().StartAsync();
+        await _services.GetRequiredService<IReminderService>().StartAsync();
+    }
+
+    /// <summary>
+    /// At start and after sign-out: a new login page from DI.
+    /// </summary>
+    public void NavigateToLogin()
+    {
+        MainThread.BeginInvokeOnMainThread(() => MainPage = _services.GetRequiredService<LoginPage>());
     }
 }
