@@ -156,7 +156,7 @@ public static class AiAccessSettingsStore
     /// Built-in providers always carry a preset BaseUrl and Model, so those fields count only for
     /// non-built-in entries; an API key, prompt or custom config counts for any provider.
     /// </summary>
-    private static bool HasConfiguredProviders(AiAccessSettings settings)
+    public static bool HasConfiguredProviders(AiAccessSettings settings)
     {
         return settings.Providers.Any(provider =>
             !string.IsNullOrWhiteSpace(provider.ApiKey) ||

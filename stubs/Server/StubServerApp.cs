@@ -33,6 +33,7 @@ public static class StubServerApp
         app.MapUserEndpoints();
         app.MapPaymentEndpoints();
         app.MapRedemptionEndpoints();
+        app.MapAiEndpoints();
         app.MapReminderHub();
         return app;
     }

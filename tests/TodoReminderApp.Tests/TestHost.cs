@@ -52,6 +52,8 @@ public static class TestHost
         services.AddSingleton<UserQuotaClientService>();
         services.AddSingleton<ViewModels.TodoListViewModel>();
         services.AddTransient<ViewModels.AddEditTodoViewModel>();
+        services.AddSingleton<AiAccessService>();
+        services.AddSingleton<AiTodoQuickAddService>();
         return services.BuildServiceProvider();
     }
 

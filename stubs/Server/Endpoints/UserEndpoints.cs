@@ -15,7 +15,9 @@ public static class UserEndpoints
         users.MapGet("settings", (HttpContext context, ServerStore store) => ApiResults.Ok(store.SettingsOf(context.CurrentUser().Id)));
 
         users.MapPut("settings", (ServerUserSettings body, HttpContext context, ServerStore store) =>
-            ApiResults.Ok(store.SaveSettings(context.CurrentUser().Id, body), "Settings saved"));
+            ServerStore.AiSettingsRefusal(body.AiAccessSettingsJson) is { } refusal
+                ? ApiResults.Invalid("aiAccessSettingsJson", refusal)
+                : ApiResults.Ok(store.SaveSettings(context.CurrentUser().Id, body), "Settings saved"));
 
         // The months and days the client sends are ignored: the order decides them.
         users.MapPost("sync-pro-membership", (SyncProMembershipBody body, HttpContext context, ServerStore store) =>
