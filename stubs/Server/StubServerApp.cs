@@ -35,6 +35,7 @@ public static class StubServerApp
         app.MapRedemptionEndpoints();
         app.MapStickyNoteEndpoints();
         app.MapCommunityEndpoints();
+        app.MapAiEndpoints();
         app.MapReminderHub();
         return app;
     }

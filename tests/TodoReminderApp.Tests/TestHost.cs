@@ -57,6 +57,8 @@ public static class TestHost
         services.AddTransient<ViewModels.StickyNoteDetailViewModel>();
         services.AddSingleton<CommunityService>();
         services.AddSingleton<TodoReminderApp.ViewModels.CommunityViewModel>();
+        services.AddSingleton<AiAccessService>();
+        services.AddSingleton<AiTodoQuickAddService>();
         return services.BuildServiceProvider();
     }
 
