@@ -57,6 +57,8 @@ public static class TestHost
         services.AddTransient<ViewModels.StickyNoteDetailViewModel>();
         services.AddSingleton<CommunityService>();
         services.AddSingleton<TodoReminderApp.ViewModels.CommunityViewModel>();
+        services.AddTransient<ViewModels.NotificationChannelsViewModel>();
+        services.AddTransient<ViewModels.NotificationChannelDetailViewModel>();
         return services.BuildServiceProvider();
     }
 

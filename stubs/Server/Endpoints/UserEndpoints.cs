@@ -1,5 +1,5 @@
-// Stand-in for the app's backend (which can't be had): the signed-in user, their settings, and the
-// Pro membership sync after a paid order.
+// Stand-in for the app's backend (which can't be had): the signed-in user, their settings (with the
+// notification channels, Pro-only ones refused to free users), and the Pro membership sync after a paid order.
 namespace StubServer.Endpoints;
 
 public sealed record SyncProMembershipBody(string? OrderId);
@@ -14,8 +14,17 @@ public static class UserEndpoints
 
         users.MapGet("settings", (HttpContext context, ServerStore store) => ApiResults.Ok(store.SettingsOf(context.CurrentUser().Id)));
 
+        // An enabled channel that the community's channel policy keeps for Pro members is refused
+        // to a user who is neither Pro nor admin, naming the channel types after the marker the app reads.
         users.MapPut("settings", (ServerUserSettings body, HttpContext context, ServerStore store) =>
-            ApiResults.Ok(store.SaveSettings(context.CurrentUser().Id, body), "Settings saved"));
+        {
+            var user = context.CurrentUser();
+            var restricted = user.IsPro || user.IsAdmin ? [] : (body.NotificationChannels ?? [])
+                .Where(c => c.Enabled && store.IsChannelProOnly(c.Type ?? "")).Select(c => c.Type).Distinct().ToList();
+            return restricted.Count > 0
+                ? ApiResults.Fail(403, $"Following notification channels require Pro: {string.Join(", ", restricted)}")
+                : ApiResults.Ok(store.SaveSettings(user.Id, body), "Settings saved");
+        });
 
         // The months and days the client sends are ignored: the order decides them.
         users.MapPost("sync-pro-membership", (SyncProMembershipBody body, HttpContext context, ServerStore store) =>
