@@ -59,6 +59,8 @@ public static class TestHost
         services.AddSingleton<TodoReminderApp.ViewModels.CommunityViewModel>();
         services.AddSingleton<AiAccessService>();
         services.AddSingleton<AiTodoQuickAddService>();
+        services.AddTransient<ViewModels.NotificationChannelsViewModel>();
+        services.AddTransient<ViewModels.NotificationChannelDetailViewModel>();
         return services.BuildServiceProvider();
     }
 
