@@ -61,6 +61,8 @@ public static class TestHost
         services.AddSingleton<AiTodoQuickAddService>();
         services.AddTransient<ViewModels.NotificationChannelsViewModel>();
         services.AddTransient<ViewModels.NotificationChannelDetailViewModel>();
+        services.AddSingleton<PaymentPlatformService>();
+        services.AddSingleton<ViewModels.PersonalViewModel>();
         return services.BuildServiceProvider();
     }
 
