@@ -12,6 +12,16 @@ namespace TodoReminderApp.Views;
 public partial class AddEditTodoPage : ContentPage
 {
     /// <summary>
+    /// The view model is the binding context: Shell hands it the route's query (TodoId,
+    /// WeatherReminder, ...), and the overview sets its TodoId or RemindTime before pushing.
+    /// </summary>
+    public AddEditTodoPage(AddEditTodoViewModel viewModel)
+    {
+        InitializeComponent();
+        BindingContext = viewModel;
+    }
+
+    /// <summary>
     /// Each pop is guarded by its stack count: a navigation stack must hold more than its root
     /// page, and a modal stack at least one page. With no stack to pop and no Shell, nothing
     /// happens.

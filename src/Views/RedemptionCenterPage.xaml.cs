@@ -4,11 +4,83 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Graphics;
 using TodoReminderApp.Controls;
+using TodoReminderApp.Services;
+using TodoReminderApp.ViewModels;
 
 namespace TodoReminderApp.Views;
 
 public partial class RedemptionCenterPage : ContentPage
 {
+    private readonly RedemptionCenterViewModel _viewModel;
+    private RedemptionCenterPage PageRoot;
+
+    public RedemptionCenterPage(RedemptionCenterViewModel viewModel)
+    {
+        InitializeComponent();
+        _viewModel = viewModel;
+        BindingContext = _viewModel;
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await _viewModel.LoadAsync();
+    }
+
+    /// <summary>
+    /// Builds a RedemptionOptions row: a button that exchanges the option's days through the
+    /// page's ExchangeCommand. parentValues holds the template's ancestors, innermost first.
+    /// </summary>
+    private sealed class RedemptionOptionTemplateLoader
+    {
+        public object[] parentValues = null!;
+        public RedemptionCenterPage root = null!;
+
+        public object LoadDataTemplate()
+        {
+            var button = new Button { Style = (Style)Application.Current!.Resources["ChromeActionPrimaryButton"], Margin = new Thickness(0, 0, 0, 8) };
+            button.SetBinding(Button.TextProperty, "DisplayName");
+            button.SetBinding(Button.CommandProperty, new Binding("BindingContext.ExchangeCommand", source: root));
+            button.SetBinding(Button.CommandParameterProperty, ".");
+            return button;
+        }
+    }
+
+    /// <summary>
+    /// Builds an AdminCodes row: the code with its points, tag, description and use, and a delete
+    /// button for it (DeleteAdminCodeCommand).
+    /// </summary>
+    private sealed class AdminCodeTemplateLoader
+    {
+        public object[] parentValues = null!;
+        public RedemptionCenterPage root = null!;
+
+        public object LoadDataTemplate()
+        {
+            var code = new Label { FontAttributes = FontAttributes.Bold };
+            code.SetBinding(Label.TextProperty, "Code");
+            code.SetBinding(Label.TextColorProperty, new Binding("IsUsed", converter: (IValueConverter)Application.Current!.Resources["BoolToColorConverter"], converterParameter: "#94A3B8,#0F172A"));
+            var details = new Label { FontSize = 12, TextColor = Color.FromArgb("#64748B") };
+            details.SetBinding(Label.TextProperty, new MultiBinding
+            {
+                StringFormat = "{0} · {1} · {2} {3}",
+                Bindings = { new Binding("Points"), new Binding("Tag"), new Binding("Description"), new Binding("UsedByUserName") }
+            });
+            var delete = new Button { BackgroundColor = Color.FromArgb("#FEE2E2"), TextColor = Color.FromArgb("#B91C1C"), VerticalOptions = LayoutOptions.Center };
+            delete.SetBinding(Button.TextProperty, new Binding("[Common_Delete]", source: LocalizationService.Instance));
+            delete.SetBinding(Button.CommandProperty, new Binding("BindingContext.DeleteAdminCodeCommand", source: root));
+            delete.SetBinding(Button.CommandParameterProperty, ".");
+            Grid.SetColumn(delete, 1);
+
+            return new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitionCollection(new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto)),
+                Padding = new Thickness(0, 6),
+                Children = { new VerticalStackLayout { Spacing = 2, Children = { code, details } }, delete }
+            };
+        }
+    }
+
     [System.CodeDom.Compiler.GeneratedCode("Microsoft.Maui.Controls.SourceGen", "1.0.0.0")]
     [MemberNotNull("PageRoot")]
     private void InitializeComponent()
@@ -25,7 +97,7 @@ public partial class RedemptionCenterPage : ContentPage
         PageRoot = this;
 
         BackgroundColor = Color.FromArgb("#F6F8FB");
-        SetBinding(TitleProperty, "PageTitle");
+        this.SetBinding(TitleProperty, "PageTitle");
         Shell.SetNavBarIsVisible(this, false);
         Shell.SetFlyoutBehavior(this, FlyoutBehavior.Disabled);
 
@@ -401,7 +473,7 @@ public partial class RedemptionCenterPage : ContentPage
             BackgroundColor = Color.FromArgb("#F8FAFC"),
             TextColor = Color.FromArgb("#0F172A")
         };
-        generatedCodesEditor.SetBinding(Editor.TextProperty, "LastGeneratedCodesText");
+        generatedCodesEditor.SetBinding(Editor.TextProperty, "LastGeneratedCodesText", BindingMode.OneWay);
         generatedCodesStack.Children.Add(generatedCodesEditor);
         adminStack.Children.Add(generatedCodesStack);
 
