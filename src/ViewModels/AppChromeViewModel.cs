@@ -20,7 +20,7 @@ namespace TodoReminderApp.ViewModels
         private Models.User? _currentUser;
         /// <summary>
         /// Starts as "connecting" so the status line shows the connecting text until the first
-        /// status event arrives.
+        /// status event arrives; a frame built after the hub connected starts as "connected".
         /// </summary>
         private string _connectionStatusCode = "connecting";
         private bool _isMenuOpen;
@@ -47,6 +47,10 @@ namespace TodoReminderApp.ViewModels
             // Both handlers move onto the main thread before touching bound properties, so these
             // events may be raised from any thread.
             _signalRService.ConnectionStatusChanged += OnConnectionStatusChanged;
+            if (_signalRService.GetConnectionState() == Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Connected)
+            {
+                _connectionStatusCode = "connected";
+            }
             _localizer.LanguageChanged += OnLanguageChanged;
 
             RefreshLocalizedState();

@@ -103,5 +103,21 @@ public static class HeadlessPlatform
     }
 
     private static void GiveHandler(Element element, IMauiContext context)
-        => element.Handler ??= ((IElement)element).ToHandler(context);
+    {
+        element.Handler ??= ((IElement)element).ToHandler(context);
+        if (element is Shell shell)
+        {
+            // A platform's Shell renderer builds the shown section's page from its template; here
+            // that is done when the Shell appears and whenever its current place changes.
+            ShowCurrentContent(shell);
+            shell.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(Shell.CurrentState))
+                    ShowCurrentContent(shell);
+            };
+        }
+    }
+
+    private static void ShowCurrentContent(Shell shell)
+        => (shell.CurrentItem?.CurrentItem?.CurrentItem as IShellContentController)?.GetOrCreateContent();
 }

@@ -97,8 +97,7 @@ public class NotificationChannelTests
         var user = await TestHost.SignInNewUserAsync(services);
         var store = (await TestHost.ServerAsync()).Store;
         await SaveAsThePageDoesAsync(services.GetRequiredService<UserService>(), "telegram", false, new() { ["chatId"] = "42" });
-        Routing.UnRegisterRoute("NotificationChannelDetailPage");
-        Routing.RegisterRoute("NotificationChannelDetailPage", new PageRoute(() => new ContentPage { BindingContext = services.GetRequiredService<NotificationChannelDetailViewModel>() }));
+        TestHost.RegisterRoute("NotificationChannelDetailPage", () => new ContentPage { BindingContext = services.GetRequiredService<NotificationChannelDetailViewModel>() });
         var list = services.GetRequiredService<NotificationChannelsViewModel>();
         await TestHost.ShowAsync(new ContentPage { BindingContext = list }, inShell: true);
 

@@ -23,8 +23,8 @@ public class PomodoroWeatherTests
     {
         var vm = new PomodoroViewModel();
         var shell = (Shell)await TestHost.ShowAsync(new ContentPage { BindingContext = vm }, inShell: true);
-        Routing.RegisterRoute("PomodoroPortraitTimerPage", typeof(QueryPage));
-        Routing.RegisterRoute("PomodoroLandscapeTimerPage", typeof(QueryPage));
+        TestHost.RegisterRoute("PomodoroPortraitTimerPage", () => new QueryPage());
+        TestHost.RegisterRoute("PomodoroLandscapeTimerPage", () => new QueryPage());
 
         vm.SetDurationPresetCommand.Execute("5");
         for (var i = 0; i < 6; i++)
@@ -137,8 +137,7 @@ public class PomodoroWeatherTests
         using var services = await TestHost.CreateServicesAsync();
         var store = (await TestHost.ServerAsync()).Store;
         var user = await TestHost.SignInNewUserAsync(services);
-        Routing.UnRegisterRoute("AddEditTodoPage");
-        Routing.RegisterRoute("AddEditTodoPage", new PageRoute(() => new ContentPage { BindingContext = services.GetRequiredService<AddEditTodoViewModel>() }));
+        TestHost.RegisterRoute("AddEditTodoPage", () => new ContentPage { BindingContext = services.GetRequiredService<AddEditTodoViewModel>() });
         var vm = new WeatherForecastViewModel(services.GetRequiredService<WeatherService>()) { City = "New York" };
         await TestHost.ShowAsync(new ContentPage { BindingContext = vm }, inShell: true);
 

@@ -29,14 +29,7 @@ public static class TestHost
         Preferences.Clear();
         SecureStorage.RemoveAll();
         var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["BaseUrlApi"] = server.ApiBaseUrl,
-            ["WeatherApiUrl"] = server.ApiBaseUrl + "weather",
-            ["HubUrl"] = server.HubUrl,
-            ["ExternalPayBaseUrl"] = server.BaseUrl + "pay/",
-            ["ExternalPayApiKey"] = "test-merchant"
-        }).Build());
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(Settings(server)).Build());
         services.AddSingleton<ITokenProvider, TokenProvider>();
         services.AddSingleton<IApiService, ApiService>();
         services.AddSingleton<IAuthService, AuthService>();
@@ -66,6 +59,16 @@ public static class TestHost
         return services.BuildServiceProvider();
     }
 
+    /// <summary>The app's settings pointed at the in-process server.</summary>
+    public static Dictionary<string, string?> Settings(RunningStubServer server) => new()
+    {
+        ["BaseUrlApi"] = server.ApiBaseUrl,
+        ["WeatherApiUrl"] = server.ApiBaseUrl + "weather",
+        ["HubUrl"] = server.HubUrl,
+        ["ExternalPayBaseUrl"] = server.BaseUrl + "pay/",
+        ["ExternalPayApiKey"] = "test-merchant"
+    };
+
     /// <summary>A new user on the server, signed in through AuthService.</summary>
     public static async Task<ServerUser> SignInNewUserAsync(IServiceProvider services, string password = "secret1")
     {
@@ -85,15 +88,36 @@ public static class TestHost
         HeadlessDialogs.Clear();
         Page root = inShell ? new Shell { Items = { new ShellContent { Content = page, Route = "root" } } } : page;
         var builder = MauiApp.CreateBuilder();
-        builder.UseMauiApp(_ => new TestApplication(root)).UseHeadlessHost();
+        // Pages of an app started earlier in the run still follow shared events (the language): the
+        // app's styles they use stay loaded.
+        var resources = Application.Current?.Resources;
+        builder.UseMauiApp(_ => new TestApplication(root, resources)).UseHeadlessHost();
         var app = builder.Build();
         await HeadlessPlatform.Dispatcher!.DispatchAsync(() => HeadlessPlatform.Attach(app));
         return root;
     }
 
-    private sealed class TestApplication(Page root) : Application
+    private sealed class TestApplication : Application
     {
+        private readonly Page root;
+
+        public TestApplication(Page root, ResourceDictionary? resources)
+        {
+            this.root = root;
+            if (resources != null)
+            {
+                Resources = resources;
+            }
+        }
+
         protected override Window CreateWindow(IActivationState? activationState) => new(root);
+    }
+
+    /// <summary>Points an app route at a page the test builds, in place of one registered before.</summary>
+    public static void RegisterRoute(string route, Func<Page> create)
+    {
+        Routing.UnRegisterRoute(route);
+        Routing.RegisterRoute(route, new PageRoute(create));
     }
 
     /// <summary>Waits until the condition holds (the UI thread, timers and the hub run on their own).</summary>
@@ -108,7 +132,7 @@ public static class TestHost
     }
 }
 
-/// <summary>A Shell route whose page the test builds (the app's pages join in [J]).</summary>
+/// <summary>A Shell route whose page the test builds.</summary>
 internal sealed class PageRoute(Func<Page> create) : RouteFactory
 {
     public override Element GetOrCreate() => create();

@@ -174,8 +174,7 @@ public class TodoTests
     private static async Task<(TodoListViewModel, Page)> ShowTodoListAsync(IServiceProvider services)
     {
         var vm = services.GetRequiredService<TodoListViewModel>();
-        Routing.UnRegisterRoute("AddEditTodoPage");
-        Routing.RegisterRoute("AddEditTodoPage", new PageRoute(() => new ContentPage { BindingContext = services.GetRequiredService<AddEditTodoViewModel>() }));
+        TestHost.RegisterRoute("AddEditTodoPage", () => new ContentPage { BindingContext = services.GetRequiredService<AddEditTodoViewModel>() });
         var root = await HeadlessPlatform.Dispatcher!.DispatchAsync(() => new ContentPage { BindingContext = vm });
         await TestHost.ShowAsync(root, inShell: true);
         vm.RegisterAsActiveInstance();
