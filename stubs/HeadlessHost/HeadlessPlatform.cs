@@ -104,11 +104,13 @@ public static class HeadlessPlatform
 
     private static void GiveHandler(Element element, IMauiContext context)
     {
-        element.Handler ??= ((IElement)element).ToHandler(context);
+        if (element.Handler != null)
+            return;
+        element.Handler = ((IElement)element).ToHandler(context);
         if (element is Shell shell)
         {
             // A platform's Shell renderer builds the shown section's page from its template; here
-            // that is done when the Shell appears and whenever its current place changes.
+            // that is done when the Shell first gets its handler and whenever its current place changes.
             ShowCurrentContent(shell);
             shell.PropertyChanged += (_, e) =>
             {
