@@ -277,7 +277,9 @@ public class PomodoroTimerViewModel : BaseViewModel
         try
         {
             // Stops without reading the clock, because RemainingTime has already been set to zero
-            // and a fresh read would only be negative.
+            // and a fresh read would only be negative. The started flag is cleared first, as Reset
+            // does, so the status the stop raises reads as ready, not paused.
+            _hasStarted = false;
             StopTimer(updateRemaining: false);
 
             var title = _localizer.Get("Pomodoro_FinishedTitle");

@@ -275,8 +275,8 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
             strings = new
             {
                 proLabel = _localizer.IsEnglish ? "Required" : "必填",
-                privilegeTitle = _localizer.IsEnglish ? "Notification Channels" : "通知渠道",
-                privilegeEyebrow = _localizer.IsEnglish ? "Pro-only notification channel" : "Pro用户专享通知渠道",
+                privilegeTitle = _localizer.IsEnglish ? "Pro-only notification channel" : "Pro用户专享通知渠道",
+                privilegeEyebrow = _localizer.IsEnglish ? "Notification Channels" : "通知渠道",
                 privilegeMessage = _localizer.IsEnglish
                     ? "The \"{channel}\" notification channel is reserved for Pro members. Upgrade to Pro to save and use this channel for reminder delivery."
                     : "当前选择的「{channel}」通知渠道仅限 Pro 用户保存和使用。升级为 Pro 后即可继续完成渠道配置，并在提醒与转发场景中正常使用。",

@@ -87,14 +87,21 @@ public partial class PomodoroLandscapeTimerPage : ContentPage, IQueryAttributabl
         }
 
         // Digit changes that arrive while a refresh is running are skipped. The running refresh
-        // reads each digit from the view model only when it reaches that card, so a change made
-        // after its card was read shows on the next change.
+        // reads each digit from the view model only when it reaches that card, so it runs again
+        // while a card's digit differs from the view model's: a stopped timer sends no later change.
         _digitRefreshPending = true;
         MainThread.BeginInvokeOnMainThread(async () =>
         {
             try
             {
-                await ApplyDigitsAsync();
+                do
+                {
+                    await ApplyDigitsAsync();
+                }
+                while (_digitCache["MinuteTens"] != _viewModel.MinuteTensDigit
+                    || _digitCache["MinuteOnes"] != _viewModel.MinuteOnesDigit
+                    || _digitCache["SecondTens"] != _viewModel.SecondTensDigit
+                    || _digitCache["SecondOnes"] != _viewModel.SecondOnesDigit);
             }
             finally
             {

@@ -118,6 +118,23 @@ public class AppTests
     }
 
     [Fact]
+    public async Task On_the_profile_the_webhook_field_follows_the_push_switch_as_it_is_flipped()
+    {
+        await StartSignedInAsync();
+        await OnUi(() => Chrome().NavigateCommand.Execute(AppNavigationService.ProfileTarget));
+        await TestHost.WaitUntilAsync(() => Shell.Current.CurrentPage is PersonalPage { BindingContext: PersonalViewModel { Settings: not null, IsLoading: false } });
+        var page = Shell.Current.CurrentPage;
+        var pushSwitch = page.FindByName<Switch>("PushNotifySwitch");
+        var webhook = page.GetVisualTreeDescendants().OfType<Entry>().Single(e => e.Placeholder == LocalizationService.Instance.Get("Profile_WebhookPlaceholder"));
+        Assert.False(webhook.IsVisible);
+
+        await OnUi(() => pushSwitch.IsToggled = true);
+        Assert.True(webhook.IsVisible);
+        await OnUi(() => pushSwitch.IsToggled = false);
+        Assert.False(webhook.IsVisible);
+    }
+
+    [Fact]
     public async Task A_complete_sent_by_the_classic_view_reaches_the_view_model_and_the_server()
     {
         var store = (await TestHost.ServerAsync()).Store;

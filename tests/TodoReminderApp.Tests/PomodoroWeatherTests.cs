@@ -91,6 +91,36 @@ public class PomodoroWeatherTests
     }
 
     [Fact]
+    public async Task Landscape_reset_pressed_while_a_tick_flips_the_cards_leaves_them_at_the_timer_time()
+    {
+        await TestHost.ShowAsync(new ContentPage());
+        var vm = await HeadlessPlatform.Dispatcher!.DispatchAsync(() => new PomodoroTimerViewModel(new NotificationService()));
+        var page = await HeadlessPlatform.Dispatcher!.DispatchAsync(() => new Views.PomodoroLandscapeTimerPage(vm));
+        page.ApplyQueryAttributes(new Dictionary<string, object> { ["minutes"] = "1" });
+        var resetDuringFlip = false;
+        // The page hears the first tick's digits first and starts flipping; Reset is pressed within that tick.
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(PomodoroTimerViewModel.SecondOnesDigit) && vm.IsRunning && !resetDuringFlip)
+            {
+                resetDuringFlip = true;
+                vm.ResetCommand.Execute(null);
+            }
+        };
+        await TestHost.ShowAsync(page);
+        await TestHost.WaitUntilAsync(() => resetDuringFlip);
+        var refreshPending = typeof(Views.PomodoroLandscapeTimerPage).GetField("_digitRefreshPending", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await TestHost.WaitUntilAsync(() => !(bool)refreshPending.GetValue(page)!);
+
+        var cards = await HeadlessPlatform.Dispatcher.DispatchAsync(() => string.Concat(
+            from card in new[] { "MinuteTens", "MinuteOnes", "SecondTens", "SecondOnes" }
+            from half in new[] { "Top", "Bottom" }
+            select page.FindByName<Label>(card + half + "Label").Text));
+        Assert.Equal("01:00", vm.DisplayTime);
+        Assert.Equal("00110000", cards);
+    }
+
+    [Fact]
     public async Task Weather_by_address_by_city_with_the_asked_sections_and_a_failed_answer()
     {
         using var services = await TestHost.CreateServicesAsync();
