@@ -38,6 +38,11 @@ public partial class App : Application
                         // Utc times are converted so the delay compares against local wall-clock
                         // time; other kinds are taken as local.
                         var local = t.ReminderTime.Kind == DateTimeKind.Utc ? t.ReminderTime.ToLocalTime() : t.ReminderTime;
+                        // A past Daily or Weekly reminder is moved forward to its next occurrence.
+                        var repeat = t.RepeatType == TaskItem.TaskRepeatType.Daily ? TimeSpan.FromDays(1) :
+                                     t.RepeatType == TaskItem.TaskRepeatType.Weekly ? TimeSpan.FromDays(7) : (TimeSpan?)null;
+                        if (repeat.HasValue && (local - DateTime.Now).TotalSeconds <= -10)
+                            local = local.AddTicks(((DateTime.Now - local).Ticks / repeat.Value.Ticks + 1) * repeat.Value.Ticks);
                         var delay = local - DateTime.Now;
                         // Only reminders more than five seconds and under ten years ahead are
                         // scheduled; a Daily or Weekly repeat adds a one or seven day interval.
@@ -51,8 +56,7 @@ public partial class App : Application
                                 Schedule = new Plugin.LocalNotification.NotificationRequestSchedule
                                 {
                                     NotifyTime = local,
-                                    NotifyRepeatInterval = t.RepeatType == TaskItem.TaskRepeatType.Daily ? TimeSpan.FromDays(1) :
-                                                           t.RepeatType == TaskItem.TaskRepeatType.Weekly ? TimeSpan.FromDays(7) : (TimeSpan?)null
+                                    NotifyRepeatInterval = repeat
                                 }
                                 ,CategoryType = Plugin.LocalNotification.NotificationCategoryType.Alarm
                             });
