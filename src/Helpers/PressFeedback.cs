@@ -403,7 +403,7 @@ public static class PressFeedback
     private static void RestoreBackground(View view)
     {
         var originalColor = (Color?)view.GetValue(OriginalBackgroundColorProperty);
-        if (originalColor is null)
+        if (originalColor is null && view.GetValue(OriginalBackgroundBrushProperty) is null)
         {
             return;
         }
