@@ -302,7 +302,14 @@ public class ApiService : IApiService
         var responseJson = await response.Content.ReadAsStringAsync();
         if (response.IsSuccessStatusCode)
         {
-            return TryDeserialize<T>(responseJson, options);
+            var result = TryDeserialize<T>(responseJson, options) ?? CreateApiResponseShell<T>();
+            if (string.IsNullOrWhiteSpace(responseJson) && result is IApiResponseLike emptyResponse)
+            {
+                emptyResponse.Success = true;
+                emptyResponse.Code = (int)response.StatusCode;
+            }
+
+            return result;
         }
 
         // Error bodies are parsed leniently and marked as failures instead of being trusted as
