@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Maui.Storage;
 
 namespace TodoReminderApp.Services;
@@ -68,5 +69,5 @@ public static class NotificationChannelHtmlIconService
     }
 
     private static readonly SemaphoreSlim CacheLock = new(1, 1);
-    private static readonly Dictionary<string, string> Cache = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, string> Cache = new(StringComparer.OrdinalIgnoreCase);
 }
