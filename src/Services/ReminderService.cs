@@ -9,6 +9,7 @@ public class ReminderService : IReminderService
     private readonly IApiService _apiService;
     private readonly INotificationService _notificationService;
     private readonly System.Timers.Timer _timer;
+    private readonly HashSet<string> _triggeredReminders = new();
     private bool _isRunning;
 
     public event EventHandler<ReminderMessage>? ReminderTriggered;
@@ -65,6 +66,12 @@ public class ReminderService : IReminderService
 
             foreach (var todo in dueTodos)
             {
+                var reminderKey = $"{todo.Id}|{todo.RemindTime:O}";
+                lock (_triggeredReminders)
+                {
+                    if (!_triggeredReminders.Add(reminderKey))
+                        continue;
+                }
                 var reminder = new ReminderMessage
                 {
                     TodoId = todo.Id,
