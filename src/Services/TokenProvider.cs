@@ -94,10 +94,13 @@ public class TokenProvider : ITokenProvider
         }
 
         var normalizedRefreshToken = NormalizeToken(refreshToken);
+        var accessTokenSecured = false;
+        var refreshTokenSecured = false;
 
         try
         {
             await SecureStorage.SetAsync(TokenKey, normalizedAccessToken!);
+            accessTokenSecured = true;
         }
         catch
         {
@@ -109,17 +112,33 @@ public class TokenProvider : ITokenProvider
             try
             {
                 await SecureStorage.SetAsync(RefreshTokenKey, normalizedRefreshToken!);
+                refreshTokenSecured = true;
             }
             catch
             {
             }
         }
 
-        // Written to Preferences as well, so reads still work where secure storage fails.
-        Preferences.Set(TokenKey, normalizedAccessToken!);
+        // Written to Preferences only where secure storage fails, so reads still work there.
+        if (accessTokenSecured)
+        {
+            Preferences.Remove(TokenKey);
+        }
+        else
+        {
+            Preferences.Set(TokenKey, normalizedAccessToken!);
+        }
+
         if (!string.IsNullOrWhiteSpace(normalizedRefreshToken))
         {
-            Preferences.Set(RefreshTokenKey, normalizedRefreshToken!);
+            if (refreshTokenSecured)
+            {
+                Preferences.Remove(RefreshTokenKey);
+            }
+            else
+            {
+                Preferences.Set(RefreshTokenKey, normalizedRefreshToken!);
+            }
         }
 
         // A blank user clears the saved user even though the tokens were stored.

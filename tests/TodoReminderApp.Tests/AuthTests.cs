@@ -47,6 +47,8 @@ public class AuthTests
         var ok = await auth.LoginAsync("loginuser", "secret1");
         Assert.True(ok.Success, ok.Message);
         Assert.Equal(ok.Data!.Token, await auth.GetTokenAsync());
+        // Kept in secure storage only: no plain copy of either token in the preferences.
+        Assert.False(Preferences.ContainsKey("auth_token") || Preferences.ContainsKey("refresh_token"));
         Assert.Equal(user.Id, (await auth.GetCurrentUserAsync())!.Id);
         Assert.False(CurrentUserStore.GetIsPro());
 
