@@ -619,7 +619,7 @@ public sealed class CommunityViewModel : BaseViewModel
 
         // When called with a temporary id, that id is reused. Zero or a missing id draws a fresh
         // negative one.
-        var commentId = entityId is > 0 ? entityId.Value : NextTemporaryCommentId();
+        var commentId = entityId is not null and not 0 ? entityId.Value : NextTemporaryCommentId();
         var normalizedContent = (content ?? string.Empty).Trim();
         var now = DateTime.Now;
         var profile = _bootstrap.Profile ?? new CommunityProfileDto();
@@ -1526,6 +1526,13 @@ public sealed class CommunityViewModel : BaseViewModel
             ManageCategoriesTitle = "分类管理",
             ManagePostsTitle = "帖子管理",
             ManageUsersTitle = "用户管理",
+            ManageNotificationChannelsTitle = "通知渠道",
+            ManageNotificationChannelsHint = "调整渠道顺序，并标记哪些渠道需要 Pro。",
+            ManageMoveUp = "上移",
+            ManageMoveDown = "下移",
+            ManageProOnly = "仅限 Pro",
+            ManageClientOnly = "仅客户端",
+            OrderPrefix = "顺序",
             CategoryName = "分类名称",
             Slug = "标识",
             AccentColor = "强调色",

@@ -59,8 +59,10 @@ public class CommunityTests
         post = vm.GetPostById(postId)!;
         Assert.True(post is { LikedByCurrentUser: false, LikeCount: 0, FavoritedByCurrentUser: false, FavoriteCount: 0 });
 
-        var added = await vm.AddCommentAsync(postId, "Works for me");
+        var added = await vm.AddCommentAsync(postId, "Works for me", refreshAfterSuccess: false);
         Assert.True(added.Success, added.Message);
+        // The comment shown at once takes the server's id, so it can be edited before a reload.
+        Assert.Contains(vm.GetPostById(postId)!.Comments, c => c.Id == added.EntityId);
         Assert.True((await vm.UpdateCommentAsync(postId, added.EntityId!.Value, "Works for me too")).Success);
         await vm.LoadAsync();
         Assert.Equal("Works for me too", Assert.Single(vm.GetPostById(postId)!.Comments, c => c.Id == added.EntityId).Content);
