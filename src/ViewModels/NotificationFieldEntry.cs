@@ -73,12 +73,13 @@ namespace TodoReminderApp.ViewModels
                 return;
             }
 
-            // If no option code matches Value, the first option is shown selected but Value is
-            // left as is. So, for example, an empty Value can be saved even though a choice is
-            // displayed.
+            // If no option code matches Value, the first option is shown selected and its code is
+            // written into Value, so the saved value matches the displayed choice.
             _selectedOption = Options.FirstOrDefault(option => string.Equals(option.Code, Value))
                               ?? Options.FirstOrDefault();
             OnPropertyChanged(nameof(SelectedOption));
+            if (_selectedOption != null && !string.Equals(Value, _selectedOption.Code))
+                Value = _selectedOption.Code;
         }
     }
 }
