@@ -1009,10 +1009,9 @@ namespace TodoReminderApp.ViewModels
                 var user = await _userService.GetUserInfoAsync() ?? await _authService.GetCurrentUserAsync();
                 User = user;
 
-                var settings = await _userService.GetUserSettingsAsync();
-                // A missing settings response is replaced with defaults, so the later steps and
-                // saving work on a non-null object.
-                Settings = settings ?? new TodoReminderApp.Models.UserSettings();
+                // A missing settings response leaves Settings null, so saving and syncing skip
+                // instead of uploading default values.
+                Settings = await _userService.GetUserSettingsAsync();
                 if (Settings != null)
                 {
                     UserSettingsCache.SetAppLight(Settings.AppLight);
