@@ -531,7 +531,15 @@ public class WeatherForecastViewModel : BaseViewModel
     {
         if (!string.IsNullOrWhiteSpace(_lastRawResponse))
         {
-            ParseResponse(_lastRawResponse);
+            try
+            {
+                ParseResponse(_lastRawResponse);
+            }
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException)
+            {
+                ResetData();
+                StatusMessage = _localizer.Get("Weather_LoadFailed");
+            }
             return;
         }
 
