@@ -327,10 +327,8 @@ public partial class AiAccessHtmlPage : ContentPage, IQueryAttributable
         {
             StartupDiagnostics.Write("AiAccessHtmlPage.OnAiAccessWebViewNavigating", ex);
             await SetBusyAsync(false);
-            // This handler is async void, so the rethrown exception does not return to the
-            // WebView. It reaches the synchronization context after being logged and after the
-            // overlay is hidden.
-            throw;
+            // This handler is async void, so the exception is only logged and the overlay hidden;
+            // rethrowing it would reach the synchronization context and end the app.
         }
     }
 
