@@ -584,12 +584,20 @@ public partial class CommunityPage : ContentPage
             return;
         }
 
-        var request = JsonSerializer.Deserialize<CommunityNotificationChannelUpdateRequest>(
-            decoded,
-            new JsonSerializerOptions
-            {
-                PropertyNameCaseInsensitive = true
-            });
+        CommunityNotificationChannelUpdateRequest? request;
+        try
+        {
+            request = JsonSerializer.Deserialize<CommunityNotificationChannelUpdateRequest>(
+                decoded,
+                new JsonSerializerOptions
+                {
+                    PropertyNameCaseInsensitive = true
+                });
+        }
+        catch (JsonException)
+        {
+            return;
+        }
 
         if (request is null)
         {
