@@ -465,7 +465,6 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
         {
             StartupDiagnostics.Write("NotificationChannelsHtmlPage.OnChannelsWebViewNavigating", ex);
             await SetBusyAsync(false);
-            throw;
         }
     }
 
@@ -623,8 +622,15 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
         MainThread.BeginInvokeOnMainThread(async () =>
         {
             Title = _localizer.IsEnglish ? "Notification Channels" : "通知渠道";
-            await SetBusyAsync(true);
-            await RenderAsync();
+            try
+            {
+                await SetBusyAsync(true);
+                await RenderAsync();
+            }
+            catch (Exception ex)
+            {
+                StartupDiagnostics.Write("NotificationChannelsHtmlPage.OnLanguageChanged", ex);
+            }
         });
     }
 
