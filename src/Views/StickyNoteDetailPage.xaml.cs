@@ -360,10 +360,11 @@ public partial class StickyNoteDetailPage : ContentPage, IQueryAttributable
 
         try
         {
-            // Opening the picker makes the page disappear and reappear. This flag makes that
-            // OnAppearing skip its render so the editor content isn't replaced by view-model
-            // state. It is cleared again when no image arrives or the upload fails.
-            _skipNextAppearRender = true;
+            // Opening the picker makes the page disappear and reappear. Outside Android this flag
+            // makes that OnAppearing skip its render so the editor content isn't replaced by
+            // view-model state; Android must reload its cleared document on that appear. It is
+            // cleared again when no image arrives or the upload fails.
+            _skipNextAppearRender = DeviceInfo.Platform != DevicePlatform.Android;
             SetLoadingState(true, _localizer.IsEnglish ? "Uploading image..." : "正在上传图片...");
             var image = await _viewModel.PickImageAsync();
             if (image is null)
