@@ -29,6 +29,7 @@ public partial class StickyNotesPage : ContentPage
     private bool _isWebViewReady;
     private string? _lastRenderedJson;
     private int _previewWindowSequence;
+    private Task? _initializeTask;
 
     public StickyNotesPage(StickyNotesViewModel viewModel)
     {
@@ -42,7 +43,7 @@ public partial class StickyNotesPage : ContentPage
         TimepageThemeCatalog.ThemeSelectionChanged += OnThemeSelectionChanged;
         ApplyLocalizedText();
         ApplyChromeTheme();
-        _ = InitializeDocumentAsync();
+        _initializeTask = InitializeDocumentAsync();
     }
 
     protected override async void OnAppearing()
@@ -54,6 +55,10 @@ public partial class StickyNotesPage : ContentPage
             _isWebViewReady = false;
         }
         ApplyChromeTheme();
+        if (!_isInitialized && _initializeTask is { IsCompleted: true })
+        {
+            _initializeTask = InitializeDocumentAsync();
+        }
         await _viewModel.LoadAsync();
         await RenderAsync();
     }
@@ -78,13 +83,21 @@ public partial class StickyNotesPage : ContentPage
             return;
         }
 
-        var statePayloadJson = await BuildStateJsonAsync();
-        var source = await StickyNotesHtmlDocumentBuilder.BuildAsync(statePayloadJson);
-
-        await MainThread.InvokeOnMainThreadAsync(() =>
+        try
         {
-            NotesWebView.Source = source;
-        });
+            var statePayloadJson = await BuildStateJsonAsync();
+            var source = await StickyNotesHtmlDocumentBuilder.BuildAsync(statePayloadJson);
+
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                NotesWebView.Source = source;
+            });
+        }
+        catch (Exception ex)
+        {
+            StartupDiagnostics.Write($"{nameof(StickyNotesPage)}.{nameof(InitializeDocumentAsync)}", ex);
+            return;
+        }
 
         _isInitialized = true;
         await RenderAsync();
