@@ -130,9 +130,9 @@ public partial class TimepageHeatMapView : ContentView
         {
             var monthStart = new DateTime(_displayMonth.Year, _displayMonth.Month, 1);
             var monthEnd = monthStart.AddMonths(1).AddDays(-1);
-            // Loads a week either side of the month so the leading and trailing cells from
-            // neighbouring months have data too.
-            await _viewModel.EnsureTimepageRangeAsync(monthStart.AddDays(-7), monthEnd.AddDays(7), false);
+            // Loads a week before the month and two after it, so the leading and trailing cells
+            // from neighbouring months (up to 14 days past the month end) have data too.
+            await _viewModel.EnsureTimepageRangeAsync(monthStart.AddDays(-7), monthEnd.AddDays(14), false);
             // Steps back to the Monday on or before the 1st. For example, a month starting on a
             // Thursday gives an offset of 3, so the grid opens three days earlier.
             var gridStart = monthStart.AddDays(-GetMondayOffset(monthStart.DayOfWeek));
