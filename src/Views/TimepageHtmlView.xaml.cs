@@ -914,11 +914,12 @@ public partial class TimepageHtmlView : ContentView
 
                         // A missing window or page gives null, and comparing with true then counts
                         // as not confirmed, so nothing is deleted.
-                        var confirmed = await Application.Current?.MainPage?.DisplayAlert(
+                        var alertPage = Application.Current?.MainPage;
+                        var confirmed = alertPage is not null && await alertPage.DisplayAlert(
                             _localizer.Get("Common_Confirm"),
                             _localizer.Format("Todo_DeleteConfirmFormat", deleteTodo.Title),
                             _localizer.Get("Common_Delete"),
-                            _localizer.Get("Common_Cancel")) == true;
+                            _localizer.Get("Common_Cancel"));
 
                         if (confirmed && _viewModel.DeleteTodoCommand.CanExecute(deleteTodo))
                         {
