@@ -619,7 +619,6 @@ public partial class TimepageOverviewPage : ContentPage
         catch (Exception ex)
         {
             StartupDiagnostics.Write($"{nameof(TimepageOverviewPage)}.{nameof(OnOverviewWebViewNavigating)}", ex);
-            throw;
         }
     }
 
@@ -633,7 +632,14 @@ public partial class TimepageOverviewPage : ContentPage
             return;
         }
 
-        await RenderAsync();
+        try
+        {
+            await RenderAsync();
+        }
+        catch (Exception ex)
+        {
+            StartupDiagnostics.Write($"{nameof(TimepageOverviewPage)}.{nameof(OnOverviewWebViewNavigated)}", ex);
+        }
     }
 
     private void ScheduleRenderRetry(int delayMs = 120)
@@ -658,7 +664,7 @@ public partial class TimepageOverviewPage : ContentPage
                 // cancelled.
                 if (!token.IsCancellationRequested && _isActive)
                 {
-                    await RenderAsync();
+                    await MainThread.InvokeOnMainThreadAsync(() => RenderAsync());
                 }
             }
             catch (OperationCanceledException)
