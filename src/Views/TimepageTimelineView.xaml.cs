@@ -23,6 +23,7 @@ namespace TodoReminderApp.Views
         private bool _isSurfaceActive = true;
         private bool _needsRebuild;
         private int _visibleDayCount = 5;
+        private double _pinchScale = 1d;
         private DateTime _selectedDate = DateTime.Today;
 
         public TimepageTimelineView()
@@ -468,6 +469,18 @@ namespace TodoReminderApp.Views
 
         private void OnTimelinePinchUpdated(object? sender, PinchGestureUpdatedEventArgs e)
         {
+            if (e.Status == GestureStatus.Started)
+            {
+                _pinchScale = 1d;
+                return;
+            }
+
+            if (e.Status == GestureStatus.Running)
+            {
+                _pinchScale *= e.Scale;
+                return;
+            }
+
             if (e.Status != GestureStatus.Completed)
             {
                 return;
@@ -478,11 +491,11 @@ namespace TodoReminderApp.Views
             // Spreading the fingers (scale above 1.05) shows fewer, wider days; pinching in below
             // 0.95 shows more. Only the completed gesture counts, so one pinch changes the count
             // by at most one.
-            if (e.Scale > 1.05d && _visibleDayCount > 3)
+            if (_pinchScale > 1.05d && _visibleDayCount > 3)
             {
                 _visibleDayCount--;
             }
-            else if (e.Scale < 0.95d && _visibleDayCount < 7)
+            else if (_pinchScale < 0.95d && _visibleDayCount < 7)
             {
                 _visibleDayCount++;
             }
