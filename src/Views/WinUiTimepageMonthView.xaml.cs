@@ -192,10 +192,9 @@ public partial class WinUiTimepageMonthView : ContentView
 
         var monthStart = new DateTime(_displayMonth.Year, _displayMonth.Month, 1);
         var monthEnd = monthStart.AddMonths(1).AddDays(-1);
-        // The ±7 day margin covers leading and trailing days of adjacent months; a grid can show
-        // up to 6 days before day 1 and up to 13 after the month end, so trailing cells may fall
-        // outside the loaded range.
-        await _viewModel.EnsureTimepageRangeAsync(monthStart.AddDays(-7), monthEnd.AddDays(7));
+        // The 7 day leading and 14 day trailing margins cover days of adjacent months; a grid can
+        // show up to 6 days before day 1 and up to 14 after the month end, so every cell is loaded.
+        await _viewModel.EnsureTimepageRangeAsync(monthStart.AddDays(-7), monthEnd.AddDays(14));
 
         // Moves back to the Monday on or before day 1. If day 1 is a Wednesday the offset is 2, so
         // the grid opens on the preceding Monday.
