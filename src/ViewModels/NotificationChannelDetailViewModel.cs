@@ -77,13 +77,14 @@ namespace TodoReminderApp.ViewModels
             await ExecuteAsync(async () =>
             {
                 _definition = NotificationChannelCatalog.GetDefinition(ChannelType);
-                var settings = await _userService.GetUserSettingsAsync();
-                _settings = settings ?? new UserSettings();
+                // Settings that failed to load stay null, so a save loads them again instead of
+                // uploading empty ones over the account's.
+                _settings = await _userService.GetUserSettingsAsync();
                 var visibleFields = GetVisibleFields(_definition);
 
                 // A channel with no saved entry falls back to the catalog default, so the form
                 // always has a config to read from.
-                var existing = _settings.NotificationChannels.FirstOrDefault(channel => channel.Type == ChannelType)
+                var existing = _settings?.NotificationChannels.FirstOrDefault(channel => channel.Type == ChannelType)
                                ?? NotificationChannelCatalog.CreateDefaultConfig(ChannelType);
 
                 var entries = visibleFields.Select(field =>
@@ -135,8 +136,8 @@ namespace TodoReminderApp.ViewModels
         private async Task SaveAsync()
         {
             // Saving can start before the query-triggered load finishes, so the load runs once
-            // inline. If it still gives nothing, for example when the channel type is blank, the
-            // save is dropped without a message.
+            // inline. If it still gives nothing, for example when the channel type is blank or the
+            // settings can't be loaded, the save is dropped without a message.
             if (_settings == null || _definition == null)
                 await LoadAsync();
 

@@ -596,9 +596,9 @@ public partial class AiAccessHtmlPage : ContentPage, IQueryAttributable
     {
         try
         {
-            // A null result from the service becomes empty settings. Only an exception yields
-            // null, which callers treat as "account not loaded".
-            return await _userService.GetUserSettingsAsync() ?? new UserSettings();
+            // A null result or an exception yields null, which callers treat as "account not
+            // loaded", so empty settings are never uploaded over the account's.
+            return await _userService.GetUserSettingsAsync();
         }
         catch (Exception ex)
         {

@@ -25,7 +25,7 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
     private bool _launchedWithChannelType;
 
     private string? _selectedChannelType;
-    private UserSettings _settings = null!;
+    private UserSettings? _settings;
 
     public NotificationChannelsHtmlPage(UserService userService, CommunityService communityService)
     {
@@ -102,11 +102,10 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
     private async Task LoadAndRenderAsync()
     {
         await SetBusyAsync(true);
-        var settings = await _userService.GetUserSettingsAsync();
-        // A null result is replaced with empty settings, so later code can read
-        // NotificationChannels without null checks.
-        _settings = settings ?? new UserSettings();
-        UserSettingsCache.SetNotificationChannels(_settings.NotificationChannels);
+        // A null result leaves _settings null, so a save loads the settings again instead of
+        // uploading empty ones over the account's.
+        _settings = await _userService.GetUserSettingsAsync();
+        UserSettingsCache.SetNotificationChannels(_settings?.NotificationChannels);
         await RenderAsync();
     }
 
@@ -160,7 +159,6 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
 
     private async Task<object> BuildStateAsync()
     {
-        _settings ??= new UserSettings();
         var clientContext = await BuildClientContextAsync();
         var definitions = await BuildVisibleChannelDefinitionsAsync(NotificationChannelCatalog.GetDefinitions());
         // A requested type that policy filtering removed is still appended from the catalog, so
@@ -178,7 +176,7 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
         }
 
         // Saved channel types must be unique ignoring case, or ToDictionary throws.
-        var existingConfigs = _settings.NotificationChannels.ToDictionary(item => item.Type, StringComparer.OrdinalIgnoreCase);
+        var existingConfigs = (_settings?.NotificationChannels ?? []).ToDictionary(item => item.Type, StringComparer.OrdinalIgnoreCase);
         var channelOptions = new List<object>();
 
         // With no definitions there is nothing to edit, so picker mode is forced. This also keeps
@@ -485,7 +483,12 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
             return;
         }
 
-        _settings ??= await _userService.GetUserSettingsAsync() ?? new UserSettings();
+        _settings ??= await _userService.GetUserSettingsAsync();
+        if (_settings is null)
+        {
+            return;
+        }
+
         var definition = NotificationChannelCatalog.GetDefinition(request.Type);
         var visibleFields = GetVisibleFields(definition);
         // Only fields visible right now are taken from the request, and other request keys are
@@ -636,17 +639,15 @@ public partial class NotificationChannelsHtmlPage : ContentPage, IQueryAttributa
 
     private async Task<object> BuildClientContextAsync()
     {
-        _settings ??= new UserSettings();
-
         var configuration = Helpers.ServiceHelper.GetService<Microsoft.Extensions.Configuration.IConfiguration>();
         var tokenProvider = Helpers.ServiceHelper.GetService<ITokenProvider>();
 
         var apiBaseUrl = (configuration["BaseUrlApi"] ?? string.Empty).Trim();
         var token = await tokenProvider.GetAuthorizationHeaderValueAsync() ?? string.Empty;
         // The page receives the base URL and token. It may call the API itself only when both are
-        // present; see CanUseDirectRequests.
-        var canUseDirectRequests = CanUseDirectRequests(apiBaseUrl, token);
-        var settings = BuildClientSettingsSnapshot(_settings);
+        // present and the settings loaded; see CanUseDirectRequests.
+        var canUseDirectRequests = _settings is not null && CanUseDirectRequests(apiBaseUrl, token);
+        var settings = BuildClientSettingsSnapshot(_settings ?? new UserSettings());
 
         return new
         {
