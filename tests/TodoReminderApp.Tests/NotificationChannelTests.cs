@@ -14,9 +14,9 @@ public class NotificationChannelTests
     private static Task OnUi(Action action) => HeadlessPlatform.Dispatcher!.DispatchAsync(action);
 
     /// <summary>
-    /// The calls NotificationChannelsHtmlPage.HandleSaveAsync makes for the page's "save" (the page
-    /// joins in [J]): the visible fields from the request, the required ones checked when enabled
-    /// (the label of a missing one is returned), stored or catalog values for the rest, then the save.
+    /// The calls NotificationChannelsHtmlPage.HandleSaveAsync makes for the page's "save": the
+    /// visible fields from the request, the required ones checked when enabled (the label of a
+    /// missing one is returned), stored or catalog values for the rest, then the save.
     /// </summary>
     private static async Task<(string? Missing, UserSettingsUpdateResult? Result)> SaveAsThePageDoesAsync(
         UserService users, string type, bool enabled, Dictionary<string, string> values)
