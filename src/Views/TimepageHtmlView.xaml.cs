@@ -944,7 +944,6 @@ public partial class TimepageHtmlView : ContentView
         catch (Exception ex)
         {
             StartupDiagnostics.Write("TimepageHtmlView.OnTimepageWebViewNavigating", ex);
-            throw;
         }
     }
 
