@@ -31,16 +31,16 @@ public static class AiAccessSettingsStore
 
         // Normalize always adds the built-in presets, so checking for an empty list would never
         // fall through; HasConfiguredProviders looks for user-entered data instead.
-        var managed = GetEffective(localizer);
+        var effective = GetEffective(localizer);
+        if (HasConfiguredProviders(effective))
+        {
+            return effective;
+        }
+
+        var managed = GetManaged(localizer);
         if (HasConfiguredProviders(managed))
         {
             return managed;
-        }
-
-        var server = GetManaged(localizer);
-        if (HasConfiguredProviders(server))
-        {
-            return server;
         }
 
         var legacy = GetByKey(LegacyPreferencesKey, localizer);

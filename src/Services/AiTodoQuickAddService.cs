@@ -129,8 +129,8 @@ public sealed class AiTodoQuickAddService
 
                 // A success alert is shown only when this was the last remaining item. For a
                 // longer list, the review page reopening is the only feedback.
-                var createdSingleTodo = reviewedTodos.Count == 1;
-                var createSucceeded = await CreateAiTodoAsync(selectedTodo, createdSingleTodo);
+                var isLastRemainingTodo = reviewedTodos.Count == 1;
+                var createSucceeded = await CreateAiTodoAsync(selectedTodo, isLastRemainingTodo);
                 // Only a successful create removes the item, compared by id ignoring case. After a
                 // failure the same list comes back, so the item can be edited and retried.
                 todos = createSucceeded

@@ -1180,8 +1180,8 @@ public sealed class AiTodoSuggestionReviewPage : ContentPage
                 return;
             }
 
-            var currentData = RemindDate.Date.Add(RemindTimeOfDay);
-            var aligned = AiTodoSuggestionHelper.AlignToRepeatWeekDay(currentData, repeatDayMask);
+            var currentRemindTime = RemindDate.Date.Add(RemindTimeOfDay);
+            var aligned = AiTodoSuggestionHelper.AlignToRepeatWeekDay(currentRemindTime, repeatDayMask);
             if (aligned.Date != RemindDate)
             {
                 RemindDate = aligned.Date;

@@ -63,7 +63,7 @@ public sealed class AiTodoTestInputPage : ContentPage
             TextColor = Color.FromArgb("#0F172A")
         };
 
-        var ruleLabel = new Label
+        var providerLabel = new Label
         {
             Text = isEnglish ? $"Current provider: {providerName}" : $"当前渠道：{providerName}",
             FontSize = 13,
@@ -329,7 +329,7 @@ public sealed class AiTodoTestInputPage : ContentPage
                 Children =
                 {
                     quickHeaderRow,
-                    ruleLabel,
+                    providerLabel,
                     hintLabel,
                     _inputEditor,
                     _statusLabel
@@ -414,7 +414,7 @@ public sealed class AiTodoTestInputPage : ContentPage
             Children =
             {
                 titleLabel,
-                ruleLabel,
+                providerLabel,
                 hintLabel,
                 _inputEditor,
                 parseRow,

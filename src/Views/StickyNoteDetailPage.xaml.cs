@@ -168,8 +168,8 @@ public partial class StickyNoteDetailPage : ContentPage, IQueryAttributable
             {
                 Title = _viewModel.Title;
                 var renderState = await _viewModel.BuildRenderStateAsync();
-                var html = JsonSerializer.Serialize(renderState);
-                var source = await StickyNoteDetailHtmlDocumentBuilder.BuildAsync(html);
+                var renderStateJson = JsonSerializer.Serialize(renderState);
+                var source = await StickyNoteDetailHtmlDocumentBuilder.BuildAsync(renderStateJson);
 
                 await MainThread.InvokeOnMainThreadAsync(() =>
                 {
