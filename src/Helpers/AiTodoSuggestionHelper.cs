@@ -44,18 +44,17 @@ public static class AiTodoSuggestionHelper
     /// </summary>
     public static AiTodoSuggestionItem Normalize(AiTodoSuggestionItem item)
     {
-        var normalized = item;
-        var remindTime = normalized.RemindTime;
+        var remindTime = item.RemindTime;
         // An undefined enum value (for example, an int cast from a bad payload) becomes
         // CustomInterval instead of passing through.
-        var repeatMode = Enum.IsDefined(typeof(RepeatMode), normalized.RepeatMode)
-            ? normalized.RepeatMode
+        var repeatMode = Enum.IsDefined(typeof(RepeatMode), item.RepeatMode)
+            ? item.RepeatMode
             : RepeatMode.CustomInterval;
         // Negative intervals turn into 0, which Validate then rejects for custom repeats.
-        var repeatInterval = Math.Max(0, normalized.RepeatInterval);
-        var repeatWeekDays = normalized.RepeatWeekDays;
-        var repeatMonthDay = normalized.RepeatMonthDay;
-        var isRepeated = normalized.IsRepeated;
+        var repeatInterval = Math.Max(0, item.RepeatInterval);
+        var repeatWeekDays = item.RepeatWeekDays;
+        var repeatMonthDay = item.RepeatMonthDay;
+        var isRepeated = item.IsRepeated;
 
         // A one-time item keeps no repeat data at all; the mode is parked at CustomInterval with
         // everything zeroed.

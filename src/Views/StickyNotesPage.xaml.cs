@@ -682,11 +682,10 @@ public partial class StickyNotesPage : ContentPage
         var node = JsonSerializer.SerializeToNode(_viewModel.BuildRenderState())
             as System.Text.Json.Nodes.JsonObject
             ?? new System.Text.Json.Nodes.JsonObject();
-        var root = node;
 
         // 将 API base URL 和 Bearer token 注入状态 JSON，供 WebView JS 直接发 fetch 请求
-        root["client"] = JsonSerializer.SerializeToNode(await BuildClientContextAsync());
-        return root.ToJsonString();
+        node["client"] = JsonSerializer.SerializeToNode(await BuildClientContextAsync());
+        return node.ToJsonString();
     }
 
     private async Task<object> BuildClientContextAsync()

@@ -502,7 +502,7 @@ public partial class TimepageHtmlView : ContentView
             {
                 title = _localizer.Get("Todo_StatusCompleted"),
                 subtitle = _localizer.IsEnglish ? $"{completedTasks.Count} items" : $"{completedTasks.Count} 项",
-                tasks = completedTasks.Select(ToTaskDto).Cast<object>().ToList()
+                tasks = completedTasks.Select(ToTaskDto).ToList()
             });
         }
 
@@ -1128,12 +1128,10 @@ public partial class TimepageHtmlView : ContentView
         var apiBaseUrl = (configuration["BaseUrlApi"] ?? string.Empty).Trim();
         var token = await tokenProvider.GetAuthorizationHeaderValueAsync() ?? string.Empty;
         // Empty token or empty base URL turns off direct requests in CanUseDirectRequests.
-        var normalizedToken = token;
-
         return new
         {
             apiBaseUrl = apiBaseUrl.TrimEnd('/'),
-            token = normalizedToken,
+            token,
             canUseDirectRequests = CanUseDirectRequests(apiBaseUrl, token),
             preferJsonPostBridge = DeviceInfo.Platform != DevicePlatform.WinUI,
             scopeType = _viewModel?.CurrentCollectionScope.ToString() ?? TodoCollectionScope.All.ToString(),
