@@ -46,9 +46,9 @@ public class Todo
     [JsonIgnore]
     public int PriorityValue => Priority switch
     {
-        "High" => 3,
-        "Low" => 1,
-        _ => 2
+        "High" => Helpers.Constants.Priorities.High,
+        "Low" => Helpers.Constants.Priorities.Low,
+        _ => Helpers.Constants.Priorities.Medium
     };
 
     [JsonIgnore]
@@ -57,8 +57,8 @@ public class Todo
     [JsonIgnore]
     public Color PriorityColor => PriorityValue switch
     {
-        3 => Color.FromArgb("#FF0000"),
-        1 => Color.FromArgb("#008000"),
+        Helpers.Constants.Priorities.High => Color.FromArgb("#FF0000"),
+        Helpers.Constants.Priorities.Low => Color.FromArgb("#008000"),
         _ => Color.FromArgb("#FFA500")
     };
 }

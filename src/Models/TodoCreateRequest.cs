@@ -10,7 +10,7 @@ public class TodoCreateRequest
     public string? Description { get; set; }
     public DateTime RemindTime { get; set; }
     public string TimeZoneId { get; set; } = string.Empty;
-    public int Priority { get; set; } = 2;
+    public int Priority { get; set; } = Helpers.Constants.Priorities.Medium;
     public int? GroupId { get; set; }
     public bool IsRepeated { get; set; }
     public RepeatMode RepeatMode { get; set; }

@@ -47,7 +47,7 @@ namespace TodoReminderApp.ViewModels
         /// New items start one minute from now.
         /// </summary>
         private DateTime _remindTime = DateTime.Now.AddMinutes(1);
-        private int _priority = 2;
+        private int _priority = Constants.Priorities.Medium;
         private SelectableOption? _selectedPriorityOption;
         private IReadOnlyList<SelectableOption> _priorityOptions = Array.Empty<SelectableOption>();
         private Group? _selectedGroup;
@@ -285,7 +285,7 @@ namespace TodoReminderApp.ViewModels
                 {
                     // If the code does not parse as a number, the priority falls back to 2
                     // (Medium).
-                    Priority = int.TryParse(value.Code, out var parsedPriority) ? parsedPriority : 2;
+                    Priority = int.TryParse(value.Code, out var parsedPriority) ? parsedPriority : Constants.Priorities.Medium;
                 }
             }
         }

@@ -2557,7 +2557,7 @@ namespace TodoReminderApp.ViewModels
                         : $"{_localizer.GetSystemLanguageBrandName()}通知渠道测试 {createdAt:HH:mm:ss}",
                     Description = BuildNotificationChannelTestTodoDescription(createdAt),
                     RemindTime = createdAt.Add(NotificationChannelTestDelay),
-                    Priority = 2,
+                    Priority = Constants.Priorities.Medium,
                     GroupId = null,
                     IsRepeated = false,
                     RepeatInterval = 0,

@@ -6,7 +6,7 @@ namespace TodoReminderApp.ViewModels;
 
 public class PomodoroViewModel : BaseViewModel
 {
-    private int _durationMinutes = 25;
+    private int _durationMinutes = DefaultDurationMinutes;
     private PomodoroDisplayMode _selectedDisplayMode = PomodoroDisplayMode.Portrait;
     private bool _enablePortraitShake;
     private readonly LocalizationService _localizer = LocalizationService.Instance;

@@ -1130,13 +1130,13 @@ public sealed class AiTodoSuggestionReviewPage : ContentPage
             _suppressRepeatDayUpdates = true;
             try
             {
-                RepeatOnMonday = (mask & 0b0000_0001) == 0b0000_0001;
-                RepeatOnTuesday = (mask & 0b0000_0010) == 0b0000_0010;
-                RepeatOnWednesday = (mask & 0b0000_0100) == 0b0000_0100;
-                RepeatOnThursday = (mask & 0b0000_1000) == 0b0000_1000;
-                RepeatOnFriday = (mask & 0b0001_0000) == 0b0001_0000;
-                RepeatOnSaturday = (mask & 0b0010_0000) == 0b0010_0000;
-                RepeatOnSunday = (mask & 0b0100_0000) == 0b0100_0000;
+                RepeatOnMonday = (mask & AiTodoSuggestionHelper.MondayMask) == AiTodoSuggestionHelper.MondayMask;
+                RepeatOnTuesday = (mask & AiTodoSuggestionHelper.TuesdayMask) == AiTodoSuggestionHelper.TuesdayMask;
+                RepeatOnWednesday = (mask & AiTodoSuggestionHelper.WednesdayMask) == AiTodoSuggestionHelper.WednesdayMask;
+                RepeatOnThursday = (mask & AiTodoSuggestionHelper.ThursdayMask) == AiTodoSuggestionHelper.ThursdayMask;
+                RepeatOnFriday = (mask & AiTodoSuggestionHelper.FridayMask) == AiTodoSuggestionHelper.FridayMask;
+                RepeatOnSaturday = (mask & AiTodoSuggestionHelper.SaturdayMask) == AiTodoSuggestionHelper.SaturdayMask;
+                RepeatOnSunday = (mask & AiTodoSuggestionHelper.SundayMask) == AiTodoSuggestionHelper.SundayMask;
             }
             finally
             {
@@ -1151,13 +1151,13 @@ public sealed class AiTodoSuggestionReviewPage : ContentPage
         private int GetRepeatWeekDaysMask()
         {
             var mask = 0;
-            if (RepeatOnMonday) mask |= 0b0000_0001;
-            if (RepeatOnTuesday) mask |= 0b0000_0010;
-            if (RepeatOnWednesday) mask |= 0b0000_0100;
-            if (RepeatOnThursday) mask |= 0b0000_1000;
-            if (RepeatOnFriday) mask |= 0b0001_0000;
-            if (RepeatOnSaturday) mask |= 0b0010_0000;
-            if (RepeatOnSunday) mask |= 0b0100_0000;
+            if (RepeatOnMonday) mask |= AiTodoSuggestionHelper.MondayMask;
+            if (RepeatOnTuesday) mask |= AiTodoSuggestionHelper.TuesdayMask;
+            if (RepeatOnWednesday) mask |= AiTodoSuggestionHelper.WednesdayMask;
+            if (RepeatOnThursday) mask |= AiTodoSuggestionHelper.ThursdayMask;
+            if (RepeatOnFriday) mask |= AiTodoSuggestionHelper.FridayMask;
+            if (RepeatOnSaturday) mask |= AiTodoSuggestionHelper.SaturdayMask;
+            if (RepeatOnSunday) mask |= AiTodoSuggestionHelper.SundayMask;
             return mask;
         }
 
