@@ -1650,7 +1650,7 @@ public sealed class CommunityViewModel : BaseViewModel
                 PageHint = isEditMode
                     ? "Update the title, category, and content without changing the rest of the community flow."
                     : "Share a reproducible flow, useful details, and practical examples.",
-                Title2 = "Title",
+                TitleField = "Title",
                 PlaceholderTitle = "A title worth opening",
                 Category = "Category",
                 Content = "Content",
@@ -1676,7 +1676,7 @@ public sealed class CommunityViewModel : BaseViewModel
             PageHint = isEditMode
                 ? "仅修改当前帖子的标题、分类和正文，其他社区流程保持不变。"
                 : "分享你的流程、经验和可复现的做法。",
-            Title2 = "标题",
+            TitleField = "标题",
             PlaceholderTitle = "写一个让人愿意点开的标题",
             Category = "分类",
             Content = "正文",

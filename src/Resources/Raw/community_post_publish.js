@@ -67,7 +67,7 @@
     }
 
     app.innerHTML = '<div class="card"><h3>' + esc(s.pageTitle) + '</h3><div class="meta">' + esc(s.pageHint) + '</div>'
-      + '<label>' + esc(s.title2) + '</label><input id="title" value="' + esc(draft.title) + '" placeholder="' + esc(s.placeholderTitle) + '">'
+      + '<label>' + esc(s.titleField) + '</label><input id="title" value="' + esc(draft.title) + '" placeholder="' + esc(s.placeholderTitle) + '">'
       + '<label>' + esc(s.category) + '</label>' + (categories.length
         ? '<select id="category">' + categories.map(function (c) {
           return '<option value="' + c.id + '"' + (c.id === draft.categoryId ? ' selected' : '') + '>' + esc(c.name) + '</option>';
