@@ -93,10 +93,10 @@ public partial class GroupsPage : ContentPage
             infoStack.Children.Add(timeStack);
             cardGrid.Children.Add(infoStack);
 
-            // No height is set, so the separator's size comes from the row and the surrounding
-            // layout.
+            // The separator is a one-pixel line between the header and the actions.
             var separator = new BoxView
             {
+                HeightRequest = 1,
                 BackgroundColor = Color.FromArgb("#E2E8F0"),
                 Margin = new Thickness(0, 10)
             };
